@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+using log4net;
+
+namespace PriceUpdater.Processor.Business.Cache
+{
+    public abstract class CacheBase<TID, TKey> : Dictionary<TID, TKey>
+    {
+        public readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+
+        protected CacheBase()
+        {
+            Log.InfoFormat("Loaded cache for [{0}]", typeof(TKey));
+
+            LoadCache();
+        }
+
+        protected abstract void LoadCache();
+    }
+}
