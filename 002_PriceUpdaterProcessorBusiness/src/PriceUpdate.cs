@@ -368,7 +368,7 @@ namespace PriceUpdater.Processor.Business
                 row.Købspris = netto;
                 row.KøbsPrisDkk = netto;
 
-                row.BruttoprisUdløser = line.BruttoprisUdløser ?? false;
+                row.BruttoprisUdløser = line.BruttoprisUdløser ?? 0;
                 row.ListeprisUdløser = line.ListeprisUdløser;
 
                 if (currency != null)
@@ -388,7 +388,7 @@ namespace PriceUpdater.Processor.Business
                 }
 
                 row.Salgspris = line.Salgspris ?? 0;
-                row.SalgsprisOpdater = line.SalgsprisOpdater ?? false;
+                row.SalgsprisOpdater = line.SalgsprisOpdater ?? 0;
 
                 if (existingRow)
                 {
