@@ -14,7 +14,7 @@ namespace PriceUpdater.Processor.Data.DTO
   /// Provides access to the EW$Vare-table.
   /// </summary>
   [Table(Name = "dbo.EW$Vare")]
-  [DtoBase(TableName = "EW$Vare", IdColumns = new[] { "Nummer" })]
+  [DtoTable(TableName = "EW$Vare", IdColumns = new[] { "Nummer" })]
   public class Item : DtoBase<string, Item>
   {
     [Column(Name = "Nummer", DbType = "varchar(20) NOT NULL", CanBeNull = false, IsPrimaryKey = true)]
