@@ -154,3 +154,24 @@ CREATE TABLE [dbo].[EW$Indlæsningslinier] (
   [EkstraTransitTid] int NOT NULL
 );
 GO
+CREATE TYPE [dbo].[Lds_PriceUpdater_ItemList] AS TABLE (
+  [ItemId] varchar(20) NOT NULL
+);
+GO
+-- Sets the stock to 0 on the creditor's supplier rows of the category whose item is not in the
+-- list and that still hold stock, and returns the number of rows it changed.
+CREATE PROCEDURE [dbo].[Lds_PriceUpdater_ResetStock]
+  @itemList [dbo].[Lds_PriceUpdater_ItemList] READONLY,
+  @category varchar(20),
+  @kreditor varchar(20)
+AS
+BEGIN
+  SET NOCOUNT ON;
+  UPDATE [dbo].[EW$Vareleverandør] SET [LevBeholdning] = 0
+  WHERE [Kreditornr] = @kreditor
+    AND [Indlæsningsvarekategori] = @category
+    AND [LevBeholdning] <> 0
+    AND [Varenr] NOT IN (SELECT [ItemId] FROM @itemList);
+  SELECT @@ROWCOUNT;
+END
+GO

@@ -294,6 +294,8 @@ class Session
     {
       bool on = m.Groups[2].Value.Equals("ON", StringComparison.OrdinalIgnoreCase);
       if (m.Groups[1].Value.Equals("NOCOUNT", StringComparison.OrdinalIgnoreCase)) noCount = on; else fmtOnly = on;
+      var rest = statement.Substring(m.Length).Trim();
+      if (rest.Length > 0) Statement(rest, pars, doneToken);
       return;
     }
     if ((m = Regex.Match(statement, @"sp_tablecollations_100\s+N?'(.+)'", RegexOptions.IgnoreCase)).Success)

@@ -515,7 +515,7 @@ namespace PriceUpdater.Processor.Data.DTO
 
     private static DataTable _updateQueue;
 
-    private static List<string> _updateQueueKeys;
+    private static List<string> _updateQueueKeys = new List<string>();
 
     public static void AddItemKey(string key)
     {
@@ -549,6 +549,14 @@ namespace PriceUpdater.Processor.Data.DTO
           _updateQueueKeys = new List<string>();
           _updateQueue = BulkSubmitChanges.ToDataTable(new List<ItemPurchasePrice> { this });
           _updateQueue.Rows.Clear();
+
+          // Mono's batched SqlDataAdapter types each parameter from its value, and a UInt32 has no
+          // SQL type, so the tinyint columns hold bytes.
+          _updateQueue = _updateQueue.Clone();
+          foreach (DataColumn column in _updateQueue.Columns)
+          {
+            if (column.DataType == typeof(uint)) column.DataType = typeof(byte);
+          }
         }
       }
 
