@@ -48,6 +48,13 @@ namespace PriceUpdater.Tests
       Execute("INSERT INTO [EW$Kreditor] VALUES ({0},'Name','Search',{1},0,'',1)", number, currency);
     }
 
+    public static void ExistingPrice(string supplier, string item, string currency, decimal discount, decimal bonus)
+    {
+      Data.Execute(
+        "INSERT INTO [EW$Varekøbspris] VALUES ({0},{1},'2024-01-01',{2},'','',0,1,'2024-12-31','',1,'','',{4},1,{3},0,'','','','',0,0,0,0,0,'2024-01-01',0)",
+        item, supplier, currency, discount, bonus);
+    }
+
     public static void DiscountGroup(string creditor, string group, decimal discount, decimal bonus)
     {
       Execute("INSERT INTO [EW$KreditorRabatGruppe] VALUES ({0},{1},{2},{3})", creditor, group, discount, bonus);

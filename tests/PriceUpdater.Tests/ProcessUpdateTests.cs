@@ -33,13 +33,6 @@ namespace PriceUpdater.Tests
       return Data.Scalar<decimal>("SELECT [LevBeholdning] FROM [EW$Vareleverandør] WHERE [Kreditornr]={0} AND [Varenr]={1}", supplier, item);
     }
 
-    private static void ExistingPrice(string supplier, string item, string currency, decimal discount, decimal bonus)
-    {
-      Data.Execute(
-        "INSERT INTO [EW$Varekøbspris] VALUES ({0},{1},'2024-01-01',{2},'','',0,1,'2024-12-31','',1,'','',{4},1,{3},0,'','','','',0,0,0,0,0,'2024-01-01',0)",
-        item, supplier, currency, discount, bonus);
-    }
-
     private static void SupplierRow(string supplier, string item, string category, decimal stock)
     {
       Data.Execute(
@@ -58,8 +51,8 @@ namespace PriceUpdater.Tests
         Data.Item(item, "G-P1");
       }
 
-      ExistingPrice("K-P1", "P1-OWN", "CUR-P1", 20, 5);
-      ExistingPrice("K-P1", "P1-HEAD", "CUR-P1", 0, 0);
+      Data.ExistingPrice("K-P1", "P1-OWN", "CUR-P1", 20, 5);
+      Data.ExistingPrice("K-P1", "P1-HEAD", "CUR-P1", 0, 0);
       SupplierRow("K-P1", "P1-OWN", "CAT", 1);
       SupplierRow("K-P1", "P1-HEAD", "CAT", 1);
       SupplierRow("K-P1", "P1-GONE", "CAT", 9);
