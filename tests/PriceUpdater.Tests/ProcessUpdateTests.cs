@@ -93,9 +93,10 @@ namespace PriceUpdater.Tests
       Assert.Equal("L-P1-NEW", Data.Scalar<string>("SELECT [LevVarenr] FROM [EW$Vareleverandør] WHERE [Varenr]='P1-NEW'"));
       Assert.Equal(0, Data.Scalar<int>("SELECT COUNT(*) FROM [EW$IndlæsningsHoved] WHERE [Kode]='P-1' AND ([Update]=1 OR [IsProcessing]=1)"));
 
-      var events = _started.Concat(_progress).Where(e => e.CurrentUpdate == "P-1").ToList();
-      Assert.Equal(new[] { "Loading caches...", "Begin processing" }, _started.Where(e => e.CurrentUpdate == "P-1").Take(2).Select(e => e.Message.Split(' ')[0] == "Begin" ? "Begin processing" : e.Message));
-      Assert.StartsWith("Marking done", _started.Last(e => e.CurrentUpdate == "P-1").Message);
+      var started = _started.Where(e => e.CurrentUpdate == "P-1").Select(e => e.Message).ToList();
+      Assert.Equal("Loading caches...", started[0]);
+      Assert.StartsWith("Begin processing", started[1]);
+      Assert.StartsWith("Marking done", started.Last());
       var progress = _progress.Where(e => e.CurrentUpdate == "P-1").ToList();
       Assert.Equal(new[] { 1, 2, 3 }, progress.Select(e => (int)e.CurrentProcess).Distinct());
       Assert.Equal(progress.Select(e => e.PercentDone).OrderBy(p => p), progress.Select(e => e.PercentDone));
