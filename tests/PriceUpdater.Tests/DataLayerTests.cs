@@ -43,6 +43,18 @@ namespace PriceUpdater.Tests
     }
 
     [Fact]
+    public void AClaimedHeadThatCannotBePreparedIsReleased()
+    {
+      Data.Head("UNPREPARED-1", "K-MISSING");
+      CreditorCache.Reset();
+
+      new UpdatedPriceUpdates(e => { }, e => { });
+
+      Assert.Equal(1u, Flag("Update", "UNPREPARED-1"));
+      Assert.Equal(0u, Flag("IsProcessing", "UNPREPARED-1"));
+    }
+
+    [Fact]
     public void ResetOldReleasesOnlyHeadsStartedBeforeTheLimit()
     {
       Data.Head("OLD-1", "K-OLD", processing: 1, updateTid: DateTime.Now.AddHours(-2));
