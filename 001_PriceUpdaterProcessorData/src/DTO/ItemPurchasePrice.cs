@@ -550,8 +550,8 @@ namespace PriceUpdater.Processor.Data.DTO
           _updateQueue = BulkSubmitChanges.ToDataTable(new List<ItemPurchasePrice> { this });
           _updateQueue.Rows.Clear();
 
-          // Mono's batched SqlDataAdapter types each parameter from its value, and a UInt32 has no
-          // SQL type, so the tinyint columns hold bytes.
+          // Mono's batched SqlDataAdapter drops each parameter's SqlDbType and types it from its
+          // value; a UInt32 has no SQL type, so the tinyint columns hold bytes.
           _updateQueue = _updateQueue.Clone();
           foreach (DataColumn column in _updateQueue.Columns)
           {
