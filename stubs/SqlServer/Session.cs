@@ -61,15 +61,23 @@ class Session
         var (type, status, message) = Read();
         if (message == null) break;
         if ((status & 0x08) != 0 && inTransaction) { Exec("ROLLBACK"); inTransaction = false; }
-        switch (type)
+        try
         {
-          case 0x12: PreLogin(); break;
-          case 0x10: Login(message); break;
-          case 0x01: Batch(message); break;
-          case 0x03: Rpc(message); break;
-          case 0x0E: TransactionRequest(message); break;
-          case 0x07: BulkLoad(message); break;
-          case 0x06: w.Done(0xFD, 0x20, 0); break;
+          switch (type)
+          {
+            case 0x12: PreLogin(); break;
+            case 0x10: Login(message); break;
+            case 0x01: Batch(message); break;
+            case 0x03: Rpc(message); break;
+            case 0x0E: TransactionRequest(message); break;
+            case 0x07: BulkLoad(message); break;
+            case 0x06: w.Done(0xFD, 0x20, 0); break;
+          }
+        }
+        catch (Exception e) when (e is not IOException)
+        {
+          w.Error(50000, 16, e.Message);
+          w.Done(0xFD, 0x02, 0, 0);
         }
         if (!w.Empty) w.Send(stream, packetSize);
       }
