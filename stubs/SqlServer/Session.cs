@@ -11,6 +11,9 @@ class SqlError : Exception
 {
   public readonly int Number;
   public SqlError(int number, string message) : base(message) { Number = number; }
+
+  /// <summary>SQL Server's severity: 13 for a deadlock, 14 for a duplicate key, else 16.</summary>
+  public int Severity => Number == 1205 ? 13 : Number == 2627 ? 14 : 16;
 }
 
 class Session
@@ -246,11 +249,7 @@ class Session
           var table = "tvp_" + Guid.NewGuid().ToString("N");
           temporary.Add(table);
           Exec($"CREATE TEMP TABLE {table} ({string.Join(", ", columns)})");
-          var marks = string.Join(", ", columns.Select((_, c) => "@c" + c));
-          foreach (var row in rows)
-          {
-            Exec($"INSERT INTO {table} VALUES ({marks})", row.Select((v, c) => ("@c" + c, v)).ToDictionary(p => p.Item1, p => p.v));
-          }
+          Insert(table, columns.Count, rows);
           body = Regex.Replace(body, Regex.Escape(parameter) + @"\b", table, RegexOptions.IgnoreCase);
         }
         else
@@ -291,7 +290,7 @@ class Session
   void Error(SqlError e, int doneToken)
   {
     EndTransaction(10);
-    w.Error(e.Number, e.Number == 1205 ? 13 : e.Number == 2627 ? 14 : 16, e.Message);
+    w.Error(e.Number, e.Severity, e.Message);
     w.Done(doneToken, 0x02 | 0x01, 0, 0);
   }
 
@@ -377,13 +376,12 @@ class Session
       }
       else break;
     }
-    var sql = $"INSERT INTO [{bulkTable}] ({string.Join(", ", cols.Select(c => $"[{c.Name}]"))}) VALUES ({string.Join(", ", cols.Select((_, i) => "@c" + i))})";
     try
     {
       Exec("SAVEPOINT bulk");
       try
       {
-        foreach (var row in rows) Exec(sql, row.Select((v, i) => ("@c" + i, v)).ToDictionary(p => p.Item1, p => p.v));
+        Insert($"[{bulkTable}] ({string.Join(", ", cols.Select(c => $"[{c.Name}]"))})", cols.Count, rows);
         Exec("RELEASE bulk");
       }
       catch (SqlError)
@@ -396,9 +394,16 @@ class Session
     catch (SqlError e)
     {
       EndTransaction(10);
-      w.Error(e.Number, e.Number == 1205 ? 13 : 14, e.Message);
+      w.Error(e.Number, e.Severity, e.Message);
       w.Done(0xFD, 0x02, 0, 0);
     }
+  }
+
+  /// <summary>Inserts rows of values, by position, into a table and its optional column list.</summary>
+  void Insert(string into, int columns, List<object[]> rows)
+  {
+    var sql = $"INSERT INTO {into} VALUES ({string.Join(", ", Enumerable.Range(0, columns).Select(i => "@c" + i))})";
+    foreach (var row in rows) Exec(sql, row.Select((v, i) => ("@c" + i, v)).ToDictionary(p => p.Item1, p => p.v));
   }
 
   (List<Col>, long, bool) Exec(string sql, Dictionary<string, object> pars = null, List<object[]> rows = null)

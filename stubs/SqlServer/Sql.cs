@@ -85,9 +85,8 @@ static class Sql
         continue;
       }
       depth += c == '(' ? 1 : c == ')' ? -1 : 0;
-      bool cut = depth == 0 && (c == separator || (separator == ';' &&
-        Regex.IsMatch(sql.Substring(i, Math.Min(20, sql.Length - i)), @"^(SET\s+(NOCOUNT|FMTONLY)\b|EXEC(UTE)?\b)", RegexOptions.IgnoreCase)
-        && (i == 0 || !char.IsLetterOrDigit(sql[i - 1]))));
+      bool cut = depth == 0 && (c == separator || (separator == ';' && (i == 0 || !char.IsLetterOrDigit(sql[i - 1]))
+        && Regex.IsMatch(sql.Substring(i, Math.Min(20, sql.Length - i)), @"^(SET\s+(NOCOUNT|FMTONLY)\b|EXEC(UTE)?\b)", RegexOptions.IgnoreCase)));
       if (cut)
       {
         if (current.ToString().Trim().Length > 0) yield return current.ToString().Trim();

@@ -160,18 +160,18 @@ class TdsReader
           var value = (decimal)magnitude / Pow10(c.Scale);
           return positive ? value : -value;
         }
-      case 0x28: return DateFromDays(len);
+      case 0x28: return DateFromDays();
       case 0x2A:
         {
           var time = new BigInteger(Bytes(len - 3), isUnsigned: true);
-          var date = DateFromDays(3);
+          var date = DateFromDays();
           return date.AddTicks((long)(time * BigInteger.Pow(10, 7 - c.Scale)));
         }
       default: Pos += len; return null;
     }
   }
 
-  DateTime DateFromDays(int n)
+  DateTime DateFromDays()
   {
     var b = Bytes(3);
     return new DateTime(1, 1, 1).AddDays(b[0] | b[1] << 8 | b[2] << 16);

@@ -16,11 +16,6 @@ namespace PriceUpdater.Tests
       return new Creditor { Nummer = number, Navn = "", Søgenavn = "", Valutakode = "DKK", LeverandørKode = "" };
     }
 
-    private static int Count(string sql, params object[] args)
-    {
-      return Data.Scalar<int>(sql, args);
-    }
-
     [Fact]
     public void TheQueueSkipsDuplicatesAndWritesItselfAtTheLimit()
     {
@@ -36,7 +31,7 @@ namespace PriceUpdater.Tests
       }
 
       Assert.Empty(queue);
-      Assert.Equal(1000, Count("SELECT COUNT(*) FROM [EW$Kreditor] WHERE [Nummer] LIKE 'Q-%'"));
+      Assert.Equal(1000, Data.Scalar<int>("SELECT COUNT(*) FROM [EW$Kreditor] WHERE [Nummer] LIKE 'Q-%'"));
     }
 
     [Fact]
