@@ -24,7 +24,7 @@ CREATE TABLE [dbo].[EW$Valutakurs] (
   [Valutakursbeløb] decimal(38,10) NOT NULL,
   [ValutaKursKøbspris] decimal(38,10) NOT NULL,
   [Startdato] datetime NOT NULL,
-  PRIMARY KEY ([Valutakode])
+  PRIMARY KEY ([Valutakode], [Startdato])
 );
 GO
 CREATE TABLE [dbo].[EW$Vare] (

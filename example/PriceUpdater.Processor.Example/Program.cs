@@ -21,7 +21,14 @@ namespace PriceUpdater.Processor.Example
       foreach (var update in new UpdatedPriceUpdates(Print, Print, debugItem))
       {
         Console.WriteLine(update);
-        update.ProcessUpdate();
+        try
+        {
+          update.ProcessUpdate();
+        }
+        catch (Exception e)
+        {
+          Console.WriteLine("{0} failed: {1}", update, e.Message);
+        }
       }
     }
 

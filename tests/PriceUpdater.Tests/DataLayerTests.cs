@@ -98,6 +98,7 @@ namespace PriceUpdater.Tests
       Data.DiscountGroup("K-CACHE", "GRP", 10, 2);
       Data.DiscountGroup("K-OTHER", "GRP", 50, 5);
       Data.Execute("INSERT INTO [EW$Varekategori] VALUES ('GRP-CACHE',0,'GRP','','',12.5,0)");
+      Data.Execute("INSERT INTO [EW$Valutakurs] VALUES ('C-PAST',100,700,cast('1753-01-01' as datetime))");
       Data.Execute("INSERT INTO [EW$Valutakurs] VALUES ('C-PAST',100,745.5,{0})", DateTime.Today.AddDays(-1));
       Data.Execute("INSERT INTO [EW$Valutakurs] VALUES ('C-NONE',100,700,cast('1753-01-01' as datetime))");
       Data.Execute("INSERT INTO [EW$Valutakurs] VALUES ('C-FUTURE',100,800,{0})", DateTime.Today.AddDays(2));
