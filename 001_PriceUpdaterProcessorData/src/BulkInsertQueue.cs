@@ -85,23 +85,27 @@ namespace PriceUpdater.Processor.Data
     /// <param name="item">The item to insert in the queue.</param>
     public new void Add(T item)
     {
-      // Contains compares rows with the row type's Equals. Add hides List<T>.Add with new, so a
-      // call made through a List<T> or IList<T> reference skips both this duplicate check and the
-      // limit check.
-      if (Contains(item))
+      // Threads that share the queue add, check and submit one at a time.
+      lock (SyncRoot)
       {
-        // We're using bulk-insert here, so a duplicated row is skipped instead of being inserted twice.
-        Log.WarnFormat("Tried to insert duplicate row into {0}. Values were: {1}", typeof(T), item);
-        return;
-      }
+        // Contains compares rows with the row type's Equals. Add hides List<T>.Add with new, so a
+        // call made through a List<T> or IList<T> reference skips both this duplicate check and the
+        // limit check.
+        if (Contains(item))
+        {
+          // We're using bulk-insert here, so a duplicated row is skipped instead of being inserted twice.
+          Log.WarnFormat("Tried to insert duplicate row into {0}. Values were: {1}", typeof(T), item);
+          return;
+        }
 
-      base.Add(item); // Call base add for the List[T] class.
+        base.Add(item); // Call base add for the List[T] class.
 
-      //// Auto-insert with bulk-copy, since we have reached the QueueLimit.
-      if (Count >= QueueLimit)
-      {
-        // The 1000th distinct row triggers the insert, after which Count is back to 0.
-        SubmitSqlQueue();
+        //// Auto-insert with bulk-copy, since we have reached the QueueLimit.
+        if (Count >= QueueLimit)
+        {
+          // The 1000th distinct row triggers the insert, after which Count is back to 0.
+          SubmitSqlQueue();
+        }
       }
     }
 
@@ -110,25 +114,29 @@ namespace PriceUpdater.Processor.Data
     /// </summary>
     public void SubmitSqlQueue()
     {
-      try
+      // No row is added between the snapshot and the Clear below.
+      lock (SyncRoot)
       {
-        // Take snapshot of queue before we submit it.
-        var temp = new List<T>(this);
+        try
+        {
+          // Take snapshot of queue before we submit it.
+          var temp = new List<T>(this);
 
-        // SubmitInserts empties the list it receives, so it is given the copy, and this queue is
-        // cleared separately afterwards.
-        BulkSubmitChanges.SubmitInserts(ref temp, Connection.ConnectionString); // Submit values to SQL Server.
+          // SubmitInserts empties the list it receives, so it is given the copy, and this queue is
+          // cleared separately afterwards.
+          BulkSubmitChanges.SubmitInserts(ref temp, Connection.ConnectionString); // Submit values to SQL Server.
 
-        // Queue is done commiting changes, so we can clear it for new inserts.
-        Clear();
-      }
-      catch
-      {
-        // An exception occured; the queue is not re-submitted.
-        Clear(); // Queue must be cleared for new items.
+          // Queue is done commiting changes, so we can clear it for new inserts.
+          Clear();
+        }
+        catch
+        {
+          // An exception occured; the queue is not re-submitted.
+          Clear(); // Queue must be cleared for new items.
 
-        // Rethrow exception for external handling.
-        throw;
+          // Rethrow exception for external handling.
+          throw;
+        }
       }
     }
   }

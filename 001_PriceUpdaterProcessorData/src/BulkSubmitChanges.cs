@@ -50,6 +50,7 @@ namespace PriceUpdater.Processor.Data
         sql.Open();
         using (var trans = sql.BeginTransaction())
         {
+          SqlBulkCopy bulkCopy = null;
           try
           {
             // Extract table name from generic type param.
@@ -68,7 +69,7 @@ namespace PriceUpdater.Processor.Data
             }
 
             // Instantiate BulkCopy instance for this connection.
-            var bulkCopy = new SqlBulkCopy(
+            bulkCopy = new SqlBulkCopy(
               sql,
               SqlBulkCopyOptions.KeepIdentity |
               SqlBulkCopyOptions.CheckConstraints |
@@ -121,7 +122,8 @@ namespace PriceUpdater.Processor.Data
           {
             // 2627 and 2601 are SQL Server's unique-constraint and unique-index violations. The
             // batch is rolled back, so none of its rows are stored, and the exception reaches the
-            // caller.
+            // caller. Any other SQL error does the same: the transaction rolls back when it is
+            // disposed.
             if (ex.Number == 2627 || ex.Number == 2601) // Duplicated key in insert
             {
               Log.ErrorFormat("DuplicateKeyException. Destroying cache to prevent transient failures. Error was: {0}", ex);
@@ -136,10 +138,8 @@ namespace PriceUpdater.Processor.Data
             }
             else
             {
-              trans.Commit();
-
               rowsource.Clear();
-              return;
+              throw;
             }
           }
           catch (Exception)
@@ -152,10 +152,14 @@ namespace PriceUpdater.Processor.Data
           }
           finally
           {
-            // Runs on every path, so the DataTable is released and the caller's list, passed by
-            // ref, is empty after any return or throw.
+            // Runs on every path, so the DataTable and the bulk copy are released and the caller's
+            // list, passed by ref, is empty after any return or throw.
             dt.Dispose();
             rowsource.Clear();
+            if (bulkCopy != null)
+            {
+              bulkCopy.Close();
+            }
           }
         }
       }
@@ -167,6 +171,11 @@ namespace PriceUpdater.Processor.Data
     private static Dictionary<Type, PropertyDescriptorCollection> _tmpProps;
 
     /// <summary>
+    /// Guards <see cref="_tmpProps"/>, which queues of several row types may reach at once.
+    /// </summary>
+    private static readonly object PropsLocker = new object();
+
+    /// <summary>
     /// Custom implementation of ToDataTable that uses the <seealso cref="PropertyDescriptor"/>-system
     /// instead of reflection to parse a custom list of DTO objects to a DataTable object.
     /// </summary>
@@ -175,23 +184,25 @@ namespace PriceUpdater.Processor.Data
     /// <returns>Returns a DataTable with the same structure as the input type.</returns>
     public static DataTable ToDataTable<T>(this IList<T> data)
     {
-      // Created lazily; it holds one descriptor collection per row type, read once and reused by
-      // every later call for that type.
-      if (_tmpProps == null)
-      {
-        _tmpProps = new Dictionary<Type, PropertyDescriptorCollection>();
-      }
-
       PropertyDescriptorCollection props;
+      lock (PropsLocker)
+      {
+        // Created lazily; it holds one descriptor collection per row type, read once and reused by
+        // every later call for that type.
+        if (_tmpProps == null)
+        {
+          _tmpProps = new Dictionary<Type, PropertyDescriptorCollection>();
+        }
 
-      if (_tmpProps.ContainsKey(typeof(T)))
-      {
-        props = _tmpProps[typeof(T)];
-      }
-      else
-      {
-        props = TypeDescriptor.GetProperties(typeof(T));
-        _tmpProps.Add(typeof(T), props);
+        if (_tmpProps.ContainsKey(typeof(T)))
+        {
+          props = _tmpProps[typeof(T)];
+        }
+        else
+        {
+          props = TypeDescriptor.GetProperties(typeof(T));
+          _tmpProps.Add(typeof(T), props);
+        }
       }
       
       var table = new DataTable();
@@ -226,21 +237,23 @@ namespace PriceUpdater.Processor.Data
     /// <param name="table">The DataTable to be used as its destination.</param>
     public static void AddToDataRow<T>(this T item, DataTable table)
     {
-      if (_tmpProps == null)
-      {
-        _tmpProps = new Dictionary<Type, PropertyDescriptorCollection>();
-      }
-
       PropertyDescriptorCollection props;
+      lock (PropsLocker)
+      {
+        if (_tmpProps == null)
+        {
+          _tmpProps = new Dictionary<Type, PropertyDescriptorCollection>();
+        }
 
-      if (_tmpProps.ContainsKey(typeof(T)))
-      {
-        props = _tmpProps[typeof(T)];
-      }
-      else
-      {
-        props = TypeDescriptor.GetProperties(typeof(T));
-        _tmpProps.Add(typeof(T), props);
+        if (_tmpProps.ContainsKey(typeof(T)))
+        {
+          props = _tmpProps[typeof(T)];
+        }
+        else
+        {
+          props = TypeDescriptor.GetProperties(typeof(T));
+          _tmpProps.Add(typeof(T), props);
+        }
       }
 
       // The table must already have a column named after every property of T, as a table built by

@@ -123,27 +123,29 @@ namespace PriceUpdater.Processor.Data
     {
       // Holds each element back until the next one arrives, so the last one is never yielded. For
       // a, b, c it yields a and b, and an empty or one-element sequence yields nothing. The source
-      // is read lazily as the result is enumerated.
-      var it = source.GetEnumerator();
-      bool hasRemainingItems;
-      bool isFirst = true;
-      T item = default(T);
-
-      do
+      // is read lazily as the result is enumerated, and its enumerator is disposed at the end.
+      using (var it = source.GetEnumerator())
       {
-        hasRemainingItems = it.MoveNext();
-        if (hasRemainingItems)
-        {
-          if (!isFirst)
-          {
-            yield return item;
-          }
+        bool hasRemainingItems;
+        bool isFirst = true;
+        T item = default(T);
 
-          item = it.Current;
-          isFirst = false;
+        do
+        {
+          hasRemainingItems = it.MoveNext();
+          if (hasRemainingItems)
+          {
+            if (!isFirst)
+            {
+              yield return item;
+            }
+
+            item = it.Current;
+            isFirst = false;
+          }
         }
+        while (hasRemainingItems);
       }
-      while (hasRemainingItems);
     }
 
     /// <summary>

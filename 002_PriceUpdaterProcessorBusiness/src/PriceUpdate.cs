@@ -107,7 +107,12 @@ namespace PriceUpdater.Processor.Business
             catch (Exception ex)
             {
                 Log.ErrorFormat("Error preparing update: {0}", ex);
-                Reset();
+                if (head != null)
+                {
+                    Reset();
+                }
+
+                throw;
             }
         }
 
@@ -289,7 +294,7 @@ namespace PriceUpdater.Processor.Business
                 step++;
                 onProgressChanged(new PriceUpdateStartedEventArgs(head.Kode, PriceUpdateStartedEventArgs.ProcessingStages.PurchasePrices,
                         string.Format("Processing item {0} @ {1:dd-MM-yyyy HH:mm:ss}", line.Varenr, DateTime.Now), linesToExamine.Count, step));
-                var itemNo = line.Varenr;
+                var itemNo = line.Varenr.Trim();
 
                 if (!items.ContainsKey(itemNo))
                 {

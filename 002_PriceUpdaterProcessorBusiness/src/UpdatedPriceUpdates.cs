@@ -16,7 +16,14 @@ namespace PriceUpdater.Processor.Business
 
             foreach (var update in updates)
             {
-                Add(new PriceUpdate(update, updateTracker, progressTracker, debugItem));
+                try
+                {
+                    Add(new PriceUpdate(update, updateTracker, progressTracker, debugItem));
+                }
+                catch (Exception)
+                {
+                    // PriceUpdate has logged the error and released the head; the other claimed heads go on.
+                }
             }
         }
 

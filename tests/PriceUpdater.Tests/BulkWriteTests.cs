@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Threading.Tasks;
 using PriceUpdater.Processor.Data;
 using PriceUpdater.Processor.Data.DTO;
 using Xunit;
@@ -32,10 +33,21 @@ namespace PriceUpdater.Tests
 
       Assert.Empty(queue);
       Assert.Equal(1000, Data.Scalar<int>("SELECT COUNT(*) FROM [EW$Kreditor] WHERE [Nummer] LIKE 'Q-%'"));
+
+      // Threads that share the queue lose none of their rows.
+      Task.WaitAll(Enumerable.Range(0, 4).Select(t => Task.Run(() =>
+      {
+        for (int i = 0; i < 500; i++)
+        {
+          queue.Add(NewCreditor("T-" + t + "-" + i));
+        }
+      })).ToArray());
+      Assert.Empty(queue);
+      Assert.Equal(2000, Data.Scalar<int>("SELECT COUNT(*) FROM [EW$Kreditor] WHERE [Nummer] LIKE 'T-%'"));
     }
 
     [Fact]
-    public void SubmitInsertsRollsBackInDebugAndStoresNoneOfABatchWithADuplicateKey()
+    public void SubmitInsertsRollsBackInDebugAndStoresNoneOfAFailedBatch()
     {
       var rows = new List<Creditor> { NewCreditor("B-1") };
       BulkSubmitChanges.SubmitInserts(ref rows, Connection.ConnectionString, true);
@@ -48,6 +60,13 @@ namespace PriceUpdater.Tests
       Assert.Equal(2627, Assert.Throws<SqlException>(() => BulkSubmitChanges.SubmitInserts(ref list, Connection.ConnectionString)).Number);
       Assert.Empty(list);
       Assert.Null(Creditor.Find("B-3"));
+
+      var noName = NewCreditor("B-5");
+      noName.Navn = null;
+      list = new List<Creditor> { NewCreditor("B-4"), noName };
+      Assert.Throws<SqlException>(() => BulkSubmitChanges.SubmitInserts(ref list, Connection.ConnectionString));
+      Assert.Empty(list);
+      Assert.Null(Creditor.Find("B-4"));
     }
 
     [Fact]
@@ -70,6 +89,32 @@ namespace PriceUpdater.Tests
       rows[2].UpdatePrice();
       Assert.StartsWith("Concurrency error", Assert.Throws<Exception>(() => ItemPurchasePrice.SubmitChanges()).Message);
       ItemPurchasePrice.SubmitChanges();
+    }
+
+    [Fact]
+    public void BatchedUpdatesFindEachRowByItsWholeKey()
+    {
+      Data.ExistingPrice("K-KEY", "KEY-1", "DKK", 0, 0);
+      Data.Execute("UPDATE [EW$Varekøbspris] SET [Min_ antal]=0.5 WHERE [Varenr_]='KEY-1'");
+      var price = ItemPurchasePrice.GetLinesForSupplier("K-KEY").Values.Single();
+      price.Købspris = 5;
+      price.UpdatePrice();
+      ItemPurchasePrice.SubmitChanges();
+      Assert.Equal(5m, Data.Scalar<decimal>("SELECT [Købspris] FROM [EW$Varekøbspris] WHERE [Varenr_]='KEY-1'"));
+
+      foreach (var variant in new[] { "", "V1" })
+      {
+        Data.Execute("INSERT INTO [EW$Vareleverandør] VALUES ('K-KEY','KEY-1',{0},'','',1,'2024-01-01','','1753-01-01','CAT',NULL,0)", variant);
+      }
+
+      foreach (var row in ItemSupplier.GetLinesForSupplier("K-KEY").Values)
+      {
+        row.LevBeholdning = 3;
+        row.UpdateStock();
+      }
+
+      ItemSupplier.SubmitChanges();
+      Assert.Equal(2, Data.Scalar<int>("SELECT COUNT(*) FROM [EW$Vareleverandør] WHERE [Kreditornr]='K-KEY' AND [LevBeholdning]=3"));
     }
   }
 }

@@ -48,8 +48,9 @@ namespace PriceUpdater.Tests
       Data.Head("UNPREPARED-1", "K-MISSING");
       CreditorCache.Reset();
 
-      new UpdatedPriceUpdates(e => { }, e => { });
+      var claimed = new UpdatedPriceUpdates(e => { }, e => { });
 
+      Assert.DoesNotContain(claimed, p => p.ToString().StartsWith("Kode: UNPREPARED-1,"));
       Assert.Equal(1u, Flag("Update", "UNPREPARED-1"));
       Assert.Equal(0u, Flag("IsProcessing", "UNPREPARED-1"));
     }
@@ -100,6 +101,7 @@ namespace PriceUpdater.Tests
       Data.Execute("INSERT INTO [EW$Varekategori] VALUES ('GRP-CACHE',0,'GRP','','',12.5,0)");
       Data.Execute("INSERT INTO [EW$Valutakurs] VALUES ('C-PAST',100,700,cast('1753-01-01' as datetime))");
       Data.Execute("INSERT INTO [EW$Valutakurs] VALUES ('C-PAST',100,745.5,{0})", DateTime.Today.AddDays(-1));
+      Data.Execute("INSERT INTO [EW$Valutakurs] VALUES ('C-PAST',100,760,{0})", DateTime.Today.AddDays(2));
       Data.Execute("INSERT INTO [EW$Valutakurs] VALUES ('C-NONE',100,700,cast('1753-01-01' as datetime))");
       Data.Execute("INSERT INTO [EW$Valutakurs] VALUES ('C-FUTURE',100,800,{0})", DateTime.Today.AddDays(2));
       CreditorCache.Reset();
@@ -131,6 +133,7 @@ namespace PriceUpdater.Tests
       Data.Item("ITEM-H2", "G");
       Data.Item("ITEM-H3", "G");
       Data.Line("ITEMS-1", "K", " ITEM-H1 ", 5);
+      Data.Line("ITEMS-1", "K", "ITEM-H1", 5);
       Data.Line("ITEMS-1", "K", "ITEM-H2", 5, found: 0);
       Data.Line("ITEMS-2", "K", "ITEM-H3", 5);
 

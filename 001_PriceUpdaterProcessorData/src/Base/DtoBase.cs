@@ -114,6 +114,11 @@ namespace PriceUpdater.Processor.Data.Base
 						whereClause.AppendFormat("[{0}]=cast({{{1}}} as datetime)", colName, parameters.Count);
 						parameters.Add(val);
 					}
+					else
+					{
+						whereClause.AppendFormat("[{0}]={{{1}}}", colName, parameters.Count);
+						parameters.Add(val);
+					}
 
 					whereClause.Append(" AND ");
 				}

@@ -32,12 +32,13 @@ namespace PriceUpdater.Processor.Data.DTO
               FROM [EW$Valutakurs] k
               WHERE [Startdato] = cast('1753-01-01' as datetime) OR [Startdato] < getdate()
               GROUP BY Valutakode, Startdato, Valutakursbeløb, ValutaKursKøbspris
-              having startdato = (select max(c.startdato) from ew$valutakurs c where c.valutakode = k.valutakode)";
+              having startdato = (select max(c.startdato) from ew$valutakurs c where c.valutakode = k.valutakode
+                                  and (c.startdato = cast('1753-01-01' as datetime) or c.startdato < getdate()))";
 
         // The query keeps rows whose Startdato is the minimum SQL datetime or already past. For
-        // each Valutakode it then keeps only the row whose Startdato equals the latest Startdato
-        // of that code. For example, rows dated 1753-01-01 and one past date leave only the later
-        // row. The three selected columns match the three mapped properties.
+        // each Valutakode it then keeps only the row whose Startdato equals the latest such
+        // Startdato of that code. For example, rows dated 1753-01-01, one past date and one future
+        // date leave only the past row. The three selected columns match the three mapped properties.
         return conn.ExecuteQuery<Currency>(queryString)
                    .ToDictionary(p => p.Valutakode, p => p);
       }

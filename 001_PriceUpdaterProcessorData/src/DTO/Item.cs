@@ -68,15 +68,16 @@ namespace PriceUpdater.Processor.Data.DTO
       // The DataContext is disposed on return, after ToDictionary has read every row.
       using (var conn = Connection.GetConnection())
       {
-        // The inner query takes each distinct varenr from EW$Indlæsningslinier rows with this
-        // hovedkode and fundet = 1. The join compares numbers with surrounding spaces trimmed on
-        // both sides, so an import line holding ' 123 ' still finds item '123'. Nummer is also
-        // returned trimmed, so the dictionary keys hold no padding and callers must look them up
-        // trimmed. headCode goes in as a SQL parameter through {0}.
+        // The inner query takes each distinct trimmed varenr from EW$Indlæsningslinier rows with
+        // this hovedkode and fundet = 1, so ' 123' and '123' give one row. The join compares
+        // numbers with surrounding spaces trimmed on both sides, so an import line holding ' 123 '
+        // still finds item '123'. Nummer is also returned trimmed, so the dictionary keys hold no
+        // padding and callers must look them up trimmed. headCode goes in as a SQL parameter
+        // through {0}.
         return conn.ExecuteQuery<Item>(
           @"SELECT ltrim(rtrim(v.Nummer)) Nummer,v.Varerabatgruppe,v.Statistikgruppe,v.AlternativtVarenr,v.Varekategorikode,v.Bruttopris,v.Skjules,v.Producent,v.ProduktKategori,v.Udgået,v.Listepris,v.Fastpris,v.Mærkning
             FROM [EW$Vare] v
-            INNER JOIN (select varenr from [EW$Indlæsningslinier] where hovedkode={0} and fundet=1 group by varenr) i 
+            INNER JOIN (select ltrim(rtrim(varenr)) varenr from [EW$Indlæsningslinier] where hovedkode={0} and fundet=1 group by ltrim(rtrim(varenr))) i 
             ON ltrim(rtrim(v.Nummer)) = ltrim(rtrim(i.Varenr))",
           headCode)
           .ToDictionary(p => p.Nummer, p => p);

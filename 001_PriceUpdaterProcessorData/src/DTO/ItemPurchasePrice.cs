@@ -571,12 +571,12 @@ namespace PriceUpdater.Processor.Data.DTO
           BulkSubmitChanges.AddToDataRow(this, _updateQueue);
           _updateQueueKeys.Add(Varenr_);
         }
-      }
 
-      // execute update statement
-      if (_updateQueue.Rows.Count >= 1000)
-      {
-        SubmitChanges();
+        // execute update statement
+        if (_updateQueue.Rows.Count >= 1000)
+        {
+          SubmitChanges();
+        }
       }
     }
 
@@ -589,7 +589,7 @@ namespace PriceUpdater.Processor.Data.DTO
           return;
         }
 
-        using (var sqlConn = new SqlConnection(Connection.GetConnection().Connection.ConnectionString))
+        using (var sqlConn = new SqlConnection(Connection.ConnectionString))
         {
           var sqlAdap = new SqlDataAdapter { UpdateCommand = new SqlCommand(@"UPDATE [EW$Varekøbspris] SET 
                                       [Stregkode]=@Stregkode,
@@ -604,7 +604,8 @@ namespace PriceUpdater.Processor.Data.DTO
                                       [SalgsRabat]=@SalgsRabat,
                                       [Salgspris]=@Salgspris,
                                       [SalgsprisOpdater]=@SalgsprisOpdater,
-                                      [Slutdato]=@Slutdato
+                                      [Slutdato]=@Slutdato,
+                                      [PriserRettet]=@PriserRettet
                                     WHERE [Variantkode]=@Variantkode
                                       AND [Leverandørnr]=@Leverandørnr
                                       AND [Min_ antal]=@MinAntal
@@ -631,10 +632,11 @@ namespace PriceUpdater.Processor.Data.DTO
           sqlAdap.UpdateCommand.Parameters.Add("@Salgspris", SqlDbType.Decimal, 38, "Salgspris");
           sqlAdap.UpdateCommand.Parameters.Add("@SalgsprisOpdater", SqlDbType.TinyInt, 1, "SalgsprisOpdater");
           sqlAdap.UpdateCommand.Parameters.Add("@Slutdato", SqlDbType.DateTime, 20, "Slutdato");
+          sqlAdap.UpdateCommand.Parameters.Add("@PriserRettet", SqlDbType.DateTime, 20, "PriserRettet");
           //-- Select parameters 
           sqlAdap.UpdateCommand.Parameters.Add("@Variantkode", SqlDbType.VarChar, 10, "Variantkode");
           sqlAdap.UpdateCommand.Parameters.Add("@Leverandørnr", SqlDbType.VarChar, 30, "Leverandørnr");
-          sqlAdap.UpdateCommand.Parameters.Add("@MinAntal", SqlDbType.Int, 1, "MinAntal");
+          sqlAdap.UpdateCommand.Parameters.Add("@MinAntal", SqlDbType.Decimal, 38, "MinAntal");
           sqlAdap.UpdateCommand.Parameters.Add("@Startdato", SqlDbType.DateTime, 20, "Startdato");
           sqlAdap.UpdateCommand.Parameters.Add("@Enhedskode", SqlDbType.VarChar, 10, "Enhedskode");
           sqlAdap.UpdateCommand.Parameters.Add("@Valutakode", SqlDbType.VarChar, 10, "Valutakode");

@@ -294,16 +294,17 @@ namespace PriceUpdater.Processor.Data.DTO
 			this.Opdateret = DateTime.Today;
 			lock(UpdateQueueLocker)
 			{
-				if(!_updateQueueKeys.Contains(this.Varenr))
+				var key = GetKeyString("|", this.Kreditornr, this.Varenr, this.Variantkode);
+				if(!_updateQueueKeys.Contains(key))
 				{
                     BulkSubmitChanges.AddToDataRow(this, _updateQueue);
-					_updateQueueKeys.Add(this.Varenr);
+					_updateQueueKeys.Add(key);
 				}
-			}
 
-			if(_updateQueue.Rows.Count >= 1000)
-			{
-				SubmitChanges();
+				if(_updateQueue.Rows.Count >= 1000)
+				{
+					SubmitChanges();
+				}
 			}
 		}
 
@@ -313,7 +314,7 @@ namespace PriceUpdater.Processor.Data.DTO
 			{
 				if(_updateQueue == null || _updateQueue.Rows.Count == 0) return;
 
-				using(var con = new SqlConnection(Connection.GetConnection().Connection.ConnectionString))
+				using(var con = new SqlConnection(Connection.ConnectionString))
 
 				using(var adapter = new System.Data.SqlClient.SqlDataAdapter
 													{
@@ -335,7 +336,7 @@ namespace PriceUpdater.Processor.Data.DTO
 					adapter.UpdateCommand.UpdatedRowSource = UpdateRowSource.None;
 					adapter.DeleteCommand.UpdatedRowSource = UpdateRowSource.None;
 
-					adapter.UpdateCommand.Parameters.Add("@LevBeholdning", SqlDbType.Int, 10, "LevBeholdning");
+					adapter.UpdateCommand.Parameters.Add("@LevBeholdning", SqlDbType.Decimal, 38, "LevBeholdning");
 					adapter.UpdateCommand.Parameters.Add("@Opdateret", SqlDbType.DateTime, 20, "Opdateret");
 					adapter.UpdateCommand.Parameters.Add("@EanNr", SqlDbType.VarChar, 20, "EanNr");
                     adapter.UpdateCommand.Parameters.Add("@Indlæsningsvarekategori", SqlDbType.VarChar, 20, "Indlæsningsvarekategori");
@@ -360,6 +361,7 @@ namespace PriceUpdater.Processor.Data.DTO
 					}
 					catch(DBConcurrencyException ex)
 					{
+						var row = String.Join(", ", ex.Row.ItemArray);
 						_updateQueue.Rows.Remove(ex.Row);
 
                         if (_updateQueue.Rows.Count > 0)
@@ -368,7 +370,7 @@ namespace PriceUpdater.Processor.Data.DTO
                         }
                         else
                         {
-                            throw new Exception("Concurrency error: " + String.Join(", ", ex.Row.ItemArray) + " - item has been removed from the queue", ex);
+                            throw new Exception("Concurrency error: " + row + " - item has been removed from the queue", ex);
                         }
 					}
 				}
@@ -388,7 +390,7 @@ namespace PriceUpdater.Processor.Data.DTO
 				itemlist.Rows.Add(new object[] { itemId });
 			}
 
-			using (var con = new SqlConnection(Connection.GetConnection().Connection.ConnectionString))
+			using (var con = new SqlConnection(Connection.ConnectionString))
 
 			using (var cmd = new SqlCommand("Lds_PriceUpdater_ResetStock", con) { CommandType = CommandType.StoredProcedure })
 			{
@@ -405,7 +407,7 @@ namespace PriceUpdater.Processor.Data.DTO
 
 		public static void RecalculateVendorStock()
 		{
-			using (var con = new SqlConnection(Connection.GetConnection().Connection.ConnectionString))
+			using (var con = new SqlConnection(Connection.ConnectionString))
 
 			using (var cmd = con.CreateCommand())
 			{
