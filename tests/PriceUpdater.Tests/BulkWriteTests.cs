@@ -35,13 +35,13 @@ namespace PriceUpdater.Tests
       Assert.Equal(1000, Data.Scalar<int>("SELECT COUNT(*) FROM [EW$Kreditor] WHERE [Nummer] LIKE 'Q-%'"));
 
       // Threads that share the queue lose none of their rows.
-      Task.WaitAll(Enumerable.Range(0, 4).Select(t => Task.Run(() =>
+      Parallel.For(0, 4, t =>
       {
         for (int i = 0; i < 500; i++)
         {
           queue.Add(NewCreditor("T-" + t + "-" + i));
         }
-      })).ToArray());
+      });
       Assert.Empty(queue);
       Assert.Equal(2000, Data.Scalar<int>("SELECT COUNT(*) FROM [EW$Kreditor] WHERE [Nummer] LIKE 'T-%'"));
     }
