@@ -104,19 +104,14 @@ namespace PriceUpdater.Processor.Data.Base
 						whereClause.AppendFormat("[{0}]={{{1}}}", colName, parameters.Count);
 						parameters.Add(val);
 					}
-					else if (val is string)
+					else if (!(val is DateTime))
 					{
 						whereClause.AppendFormat("[{0}]={{{1}}}", colName, parameters.Count);
-						parameters.Add(val);
-					}
-					else if (val is DateTime)
-					{
-						whereClause.AppendFormat("[{0}]=cast({{{1}}} as datetime)", colName, parameters.Count);
 						parameters.Add(val);
 					}
 					else
 					{
-						whereClause.AppendFormat("[{0}]={{{1}}}", colName, parameters.Count);
+						whereClause.AppendFormat("[{0}]=cast({{{1}}} as datetime)", colName, parameters.Count);
 						parameters.Add(val);
 					}
 
