@@ -32,7 +32,7 @@ namespace PriceUpdater.Tests
         Path.Combine(root, "stubs", "SqlServer", "bin", configuration, "net10.0", "SqlServer.dll"),
         port,
         _file,
-        Path.Combine(root, "001_PriceUpdaterProcessorData", "sql", "PriceUpdater.sql"),
+        Path.Combine(root, "PriceUpdater.Processor.Data", "sql", "PriceUpdater.sql"),
         Path.Combine(root, "stubs", "SqlServer", "web.sql"));
 
       _server = Process.Start(new ProcessStartInfo("dotnet", arguments) { UseShellExecute = false, RedirectStandardOutput = true });
