@@ -67,7 +67,6 @@ namespace PriceUpdater.Processor.Data.Base
 		{
 			var whereClause = new StringBuilder();
 			var idType = typeof (TId);
-			var type = typeof (T);
 
 			//string or primitive type
 			if (idType.IsPrimitive || idType == typeof (string))

@@ -43,7 +43,7 @@ namespace PriceUpdater.Processor.Data.DTO
 
 		public static Dictionary<ItemSupplierKey, ItemSupplier> GetLinesForSupplier(string supplierNo)
 		{
-			using (var con = global::PriceUpdater.Processor.Data.Connection.GetConnection())
+			using (var con = Connection.GetConnection())
 			{
 				var existing = con.ExecuteQuery<ItemSupplier>("SELECT * FROM [EW$Vareleverandør] WHERE [Kreditornr] = {0}", supplierNo);
 
@@ -316,7 +316,7 @@ namespace PriceUpdater.Processor.Data.DTO
 
 				using(var con = new SqlConnection(Connection.ConnectionString))
 
-				using(var adapter = new System.Data.SqlClient.SqlDataAdapter
+				using(var adapter = new SqlDataAdapter
 													{
 														UpdateCommand = new SqlCommand(@"UPDATE [EW$VareLeverandør] SET 
                                       [LevBeholdning]=@LevBeholdning, 
@@ -330,8 +330,8 @@ namespace PriceUpdater.Processor.Data.DTO
                                     AND [Variantkode]=@Variantkode", con),
 													})
 				{
-					adapter.InsertCommand = new System.Data.SqlClient.SqlCommand("INSERT", con);
-					adapter.DeleteCommand = new System.Data.SqlClient.SqlCommand("DELETE", con);
+					adapter.InsertCommand = new SqlCommand("INSERT", con);
+					adapter.DeleteCommand = new SqlCommand("DELETE", con);
 					adapter.InsertCommand.UpdatedRowSource = UpdateRowSource.None;
 					adapter.UpdateCommand.UpdatedRowSource = UpdateRowSource.None;
 					adapter.DeleteCommand.UpdatedRowSource = UpdateRowSource.None;
@@ -349,10 +349,10 @@ namespace PriceUpdater.Processor.Data.DTO
 
 					adapter.UpdateBatchSize = _updateQueue.Rows.Count;
 
-					foreach(var row in _updateQueue.Rows)
+					foreach(DataRow row in _updateQueue.Rows)
 					{
-						((DataRow)row).AcceptChanges();
-                        ((DataRow)row).SetModified();
+						row.AcceptChanges();
+                        row.SetModified();
 					}
 
 					try

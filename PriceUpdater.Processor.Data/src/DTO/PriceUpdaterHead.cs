@@ -147,8 +147,7 @@ namespace PriceUpdater.Processor.Data.DTO
 			this.IsProcessing = 0;
 			this.UpdateTid = new DateTime(1753,1,1);
 			this.IndlæstDato = DateTime.Today;
-			var d = new DateTime(1754, 1, 1);
-			this.IndlæstKl = d.Add(DateTime.Now.TimeOfDay);
+			this.IndlæstKl = new DateTime(1754, 1, 1).Add(DateTime.Now.TimeOfDay);
 
 			using(var db = Connection.GetConnection())
 			{
