@@ -275,10 +275,10 @@ namespace PriceUpdater.Processor.Business
             Log.InfoFormat("Resetting stock for items not affected");
             onProgressChanged(new PriceUpdateStartedEventArgs(head.Kode, PriceUpdateStartedEventArgs.ProcessingStages.SupplierStock,
                         string.Format("Resetting stock for items not affected @ {0:dd-MM-yyyy HH:mm:ss}", DateTime.Now), linesToExamine.Count, step));
-            var effected = ItemSupplier.ResetStock(head.Leverandør, head.Varekategorikode, foundVarenrs);
-            Log.InfoFormat("Reset stock for {0} lines", effected);
+            var affected = ItemSupplier.ResetStock(head.Leverandør, head.Varekategorikode, foundVarenrs);
+            Log.InfoFormat("Reset stock for {0} lines", affected);
             onProgressChanged(new PriceUpdateStartedEventArgs(head.Kode, PriceUpdateStartedEventArgs.ProcessingStages.SupplierStock,
-                        string.Format("Reset stock for {1} lines @ {0:dd-MM-yyyy HH:mm:ss}", DateTime.Now, effected), linesToExamine.Count, step));
+                        string.Format("Reset stock for {1} lines @ {0:dd-MM-yyyy HH:mm:ss}", DateTime.Now, affected), linesToExamine.Count, step));
         }
 
         private void updatePurchasePrices()

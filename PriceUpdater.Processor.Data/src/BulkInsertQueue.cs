@@ -68,11 +68,11 @@ namespace PriceUpdater.Processor.Data
             return _instance;
           }
 
-          var temp = new BulkInsertQueue<T>();
+          var instance = new BulkInsertQueue<T>();
           // The barrier keeps the finished construction from being reordered after the assignment,
           // so a thread on the lock-free path above never sees a half-built queue.
           System.Threading.Thread.MemoryBarrier(); // Ensures all cores have the same values.
-          _instance = temp;
+          _instance = instance;
         }
 
         return _instance;
@@ -120,11 +120,11 @@ namespace PriceUpdater.Processor.Data
         try
         {
           // Take snapshot of queue before we submit it.
-          var temp = new List<T>(this);
+          var snapshot = new List<T>(this);
 
           // SubmitInserts empties the list it receives, so it is given the copy, and this queue is
           // cleared separately afterwards.
-          BulkSubmitChanges.SubmitInserts(ref temp, Connection.ConnectionString); // Submit values to SQL Server.
+          BulkSubmitChanges.SubmitInserts(ref snapshot, Connection.ConnectionString); // Submit values to SQL Server.
 
           // Queue is done commiting changes, so we can clear it for new inserts.
           Clear();

@@ -168,10 +168,10 @@ namespace PriceUpdater.Processor.Data
     /// <summary>
     /// Cache of property descriptors, so we don't have to read the property types several times.
     /// </summary>
-    private static Dictionary<Type, PropertyDescriptorCollection> _tmpProps;
+    private static Dictionary<Type, PropertyDescriptorCollection> _propsCache;
 
     /// <summary>
-    /// Guards <see cref="_tmpProps"/>, which queues of several row types may reach at once.
+    /// Guards <see cref="_propsCache"/>, which queues of several row types may reach at once.
     /// </summary>
     private static readonly object PropsLocker = new object();
 
@@ -189,19 +189,19 @@ namespace PriceUpdater.Processor.Data
       {
         // Created lazily; it holds one descriptor collection per row type, read once and reused by
         // every later call for that type.
-        if (_tmpProps == null)
+        if (_propsCache == null)
         {
-          _tmpProps = new Dictionary<Type, PropertyDescriptorCollection>();
+          _propsCache = new Dictionary<Type, PropertyDescriptorCollection>();
         }
 
-        if (_tmpProps.ContainsKey(typeof(T)))
+        if (_propsCache.ContainsKey(typeof(T)))
         {
-          props = _tmpProps[typeof(T)];
+          props = _propsCache[typeof(T)];
         }
         else
         {
           props = TypeDescriptor.GetProperties(typeof(T));
-          _tmpProps.Add(typeof(T), props);
+          _propsCache.Add(typeof(T), props);
         }
       }
       
@@ -240,19 +240,19 @@ namespace PriceUpdater.Processor.Data
       PropertyDescriptorCollection props;
       lock (PropsLocker)
       {
-        if (_tmpProps == null)
+        if (_propsCache == null)
         {
-          _tmpProps = new Dictionary<Type, PropertyDescriptorCollection>();
+          _propsCache = new Dictionary<Type, PropertyDescriptorCollection>();
         }
 
-        if (_tmpProps.ContainsKey(typeof(T)))
+        if (_propsCache.ContainsKey(typeof(T)))
         {
-          props = _tmpProps[typeof(T)];
+          props = _propsCache[typeof(T)];
         }
         else
         {
           props = TypeDescriptor.GetProperties(typeof(T));
-          _tmpProps.Add(typeof(T), props);
+          _propsCache.Add(typeof(T), props);
         }
       }
 

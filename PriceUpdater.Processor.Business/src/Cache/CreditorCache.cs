@@ -34,9 +34,9 @@ namespace PriceUpdater.Processor.Business.Cache
 
         protected override void LoadCache()
         {
-            foreach (var key in new Creditor().GetCacheDictionary())
+            foreach (var creditor in new Creditor().GetCacheDictionary())
             {
-                Add(key.Key, key.Value);
+                Add(creditor.Key, creditor.Value);
             }
         }
 

@@ -50,9 +50,9 @@ namespace PriceUpdater.Processor.Business.Cache
         {
             Log.InfoFormat("Loaded cache [CreditorDiscountGroup] for supplier {0}", supplier);
 
-            foreach (var key in new CreditorDiscountGroup().GetRowsForSupplier(supplier))
+            foreach (var discountGroup in new CreditorDiscountGroup().GetRowsForSupplier(supplier))
             {
-                Add(key.Key, key.Value);
+                Add(discountGroup.Key, discountGroup.Value);
             }
         }
 
